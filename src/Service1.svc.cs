@@ -1,0 +1,357 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Net;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Web;
+using System.Text;
+
+namespace WELRETEC
+{
+    /// <summary>
+    /// Every operation follows the same shape: read the whole posted body, forward it to one fixed
+    /// upstream URL with the caller's Accept header, and hand back the upstream text unchanged with
+    /// a content type chosen from that header.
+    /// </summary>
+    public class Service1 : IService1
+    {
+        /// <summary>
+        /// The boolean from callApi1 is ignored, so an upstream error body or an exception message
+        /// goes back to the caller as if it were a normal answer, with the same status code as a
+        /// success.
+        /// </summary>
+        public Message Activ_Fit(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/retail-nb/activefit";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            // The caller's Accept value is passed on upstream as is, which keeps the upstream
+            // format and the content type chosen below in step only when it is exactly
+            // "application/json".
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            // A null header also lands in the else branch, since comparing null to a string
+            // literal is false rather than throwing.
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                // The body is labelled XML without being checked, so if upstream answers with JSON
+                // anyway the caller gets JSON marked "application/xml".
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+        public Message ActiveCare(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/retail-nb/activecare";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+
+        public Message Endorsement(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/endorsement-service/endorsement";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+        public Message FQ_ActiveAssure(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/retail-nb/activeassure";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+        public Message GenericPaymentStatus(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/group-nb/GenericPaymentStatus";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+        public Message GFB(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/group-nb/GFB";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+        public Message GHI(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/group-nb/GHI";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+        public Message GroupProtect(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/group-nb/GroupProtect";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+        public Message SuperHealthTopUp(System.IO.Stream Req1)
+        {
+            string url = "https://apimuat.insurer.example/retail-nb/superhealthtopup";
+            string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
+            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            string response = string.Empty;
+            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            string requestBody = reader.ReadToEnd();
+            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
+            if (acceptHeader == "application/json")
+            {
+                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                return result;
+            }
+            else
+            {
+                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result1;
+            }
+        }
+
+        /// <summary>
+        /// Same request and error handling as callApi1 except that no Accept header is set, so
+        /// upstream picks its own default format. No operation in this class calls it.
+        /// </summary>
+        public static bool callApi(string url, string requestXML, ref string responseXML)
+        {
+            // This assigns a process-wide setting on every call, so it also limits every other
+            // outbound connection in the app domain to TLS 1.2.
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            try
+            {
+                HttpWebRequest req = WebRequest.Create(url) as HttpWebRequest;
+                req.Method = "POST";
+                req.Proxy = null;
+                req.ProtocolVersion = HttpVersion.Version11;
+                req.ContentType = "application/json";
+                string reqString = requestXML;
+                // ContentLength must be the UTF-8 byte count rather than the character count,
+                // because the bytes written later come from the same encoding. For example "é" is
+                // 1 character but 2 bytes.
+                req.ContentLength = Encoding.UTF8.GetByteCount(reqString);
+                // The timeout is in milliseconds, so 300000 is five minutes for the connection and
+                // response wait.
+                req.Timeout = 300000;
+                using (System.IO.Stream requestStream = req.GetRequestStream())
+                {
+                    if (requestStream == null)
+                    {
+                        return false;
+                    }
+                    byte[] content = Encoding.UTF8.GetBytes(reqString);
+                    requestStream.Write(content, 0, (int)content.Length);
+                }
+                using (HttpWebResponse response = req.GetResponse() as HttpWebResponse)
+                {
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        string Response1 = reader.ReadToEnd();
+                        responseXML = Response1;
+                    }
+                }
+                return true;
+            }
+            catch (WebException webex)
+            {
+                if (webex.Response != null)
+                {
+                    // An HTTP error status such as 400 or 500 still carries the upstream body, so
+                    // that body is returned rather than the exception text.
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader(webex.Response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        string Response1 = reader.ReadToEnd();
+                        responseXML = Response1;
+                    }
+                }
+                else
+                {
+                    // No response at all, from DNS, connection or timeout failures, leaves only
+                    // the exception text, and the inner message is preferred as the more specific
+                    // one.
+                    responseXML = webex.InnerException != null ? webex.InnerException.Message : webex.Message;
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                responseXML = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Forwards requestXML by POST to url. On success responseXML gets the response body and
+        /// the result is true. On any failure the result is false and responseXML gets either the
+        /// upstream error body or an exception message, so it is never left unset once the try
+        /// block is entered.
+        /// </summary>
+        public static bool callApi1(string url, string requestXML, ref string responseXML, string acceptHeader)
+        {
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            try
+            {
+                HttpWebRequest req = WebRequest.Create(url) as HttpWebRequest;
+                req.Method = "POST";
+                req.Proxy = null;
+                req.ProtocolVersion = HttpVersion.Version11;
+                // The outgoing content type is always JSON, whatever the caller sent, so callers
+                // must post JSON even when they ask for XML back.
+                req.ContentType = "application/json";
+                // An empty or null acceptHeader here leaves the request with no usable Accept
+                // header.
+                req.Accept = acceptHeader;
+                string reqString = requestXML;
+                // The length is fixed before any bytes are written, and writing a different number
+                // of bytes makes the request fail.
+                req.ContentLength = Encoding.UTF8.GetByteCount(reqString);
+                req.Timeout = 300000;
+                using (System.IO.Stream requestStream = req.GetRequestStream())
+                {
+                    if (requestStream == null)
+                    {
+                        return false;
+                    }
+                    byte[] content = Encoding.UTF8.GetBytes(reqString);
+                    requestStream.Write(content, 0, (int)content.Length);
+                }
+                using (HttpWebResponse response = req.GetResponse() as HttpWebResponse)
+                {
+                    // The body is decoded as UTF-8 whatever charset upstream declares.
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        string Response = reader.ReadToEnd();
+                        responseXML = Response;
+                    }
+                }
+                return true;
+            }
+            catch (WebException webex)
+            {
+                if (webex.Response != null)
+                {
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader(webex.Response.GetResponseStream(), Encoding.UTF8))
+                    {
+                        string Response = reader.ReadToEnd();
+                        responseXML = Response;
+                    }
+                }
+                else
+                {
+                    // This is reached when no HTTP response exists at all, so the text returned is
+                    // a local message, not upstream content.
+                    responseXML = webex.InnerException != null ? webex.InnerException.Message : webex.Message;
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                // Non-web failures, such as a malformed url in WebRequest.Create, end up here and
+                // return their message text as the response.
+                responseXML = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
+                return false;
+            }
+        }
+    }
+}
