@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Net;
@@ -23,7 +24,7 @@ namespace WELRETEC
         /// </summary>
         public Message Activ_Fit(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/retail-nb/activefit";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activefit";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -50,7 +51,7 @@ namespace WELRETEC
         }
         public Message ActiveCare(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/retail-nb/activecare";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activecare";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -71,7 +72,7 @@ namespace WELRETEC
 
         public Message Endorsement(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/endorsement-service/endorsement";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/endorsement-service/endorsement";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -91,7 +92,7 @@ namespace WELRETEC
         }
         public Message FQ_ActiveAssure(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/retail-nb/activeassure";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activeassure";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -111,7 +112,7 @@ namespace WELRETEC
         }
         public Message GenericPaymentStatus(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/group-nb/GenericPaymentStatus";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GenericPaymentStatus";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -131,7 +132,7 @@ namespace WELRETEC
         }
         public Message GFB(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/group-nb/GFB";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GFB";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -151,7 +152,7 @@ namespace WELRETEC
         }
         public Message GHI(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/group-nb/GHI";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GHI";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -171,7 +172,7 @@ namespace WELRETEC
         }
         public Message GroupProtect(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/group-nb/GroupProtect";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GroupProtect";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
@@ -191,7 +192,7 @@ namespace WELRETEC
         }
         public Message SuperHealthTopUp(System.IO.Stream Req1)
         {
-            string url = "https://apimuat.insurer.example/retail-nb/superhealthtopup";
+            string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/superhealthtopup";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext outgoingResponse = WebOperationContext.Current;
             string response = string.Empty;
