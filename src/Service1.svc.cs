@@ -18,9 +18,8 @@ namespace WELRETEC
     public class Service1 : IService1
     {
         /// <summary>
-        /// The boolean from callApi1 is ignored, so an upstream error body or an exception message
-        /// goes back to the caller as if it were a normal answer, with the same status code as a
-        /// success.
+        /// When callApi1 fails, the upstream error body or the exception message goes back to the
+        /// caller with status 502 Bad Gateway rather than a success status.
         /// </summary>
         public Message Activ_Fit(System.IO.Stream Req1)
         {
@@ -30,21 +29,24 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            // The caller's Accept value is passed on upstream as is, which keeps the upstream
-            // format and the content type chosen below in step only when it is exactly
-            // "application/json".
+            // The caller's Accept value is passed on upstream as is, and the content type chosen
+            // below is JSON whenever that value lists "application/json", with or without
+            // parameters, beside other types or not.
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            // A null header also lands in the else branch, since comparing null to a string
-            // literal is false rather than throwing.
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            // A null header lands in the else branch.
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                // The body is labelled XML without being checked, so if upstream answers with JSON
-                // anyway the caller gets JSON marked "application/xml".
+                // The body is labelled XML without being checked, so if upstream answers a wildcard
+                // or a missing Accept with JSON, the caller gets JSON marked "application/xml".
                 Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result1;
             }
@@ -58,7 +60,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
@@ -79,7 +85,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
@@ -99,7 +109,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
@@ -119,7 +133,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
@@ -139,7 +157,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
@@ -159,7 +181,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
@@ -179,7 +205,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
@@ -199,7 +229,11 @@ namespace WELRETEC
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (acceptHeader == "application/json")
+            if (!dataaaa)
+            {
+                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+            }
+            if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
                 Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;

@@ -1,6 +1,6 @@
 // Stand-in for the insurer's gateway that the service forwards to; its business is not rebuilt.
 // It answers a POST to one of the nine upstream paths with what it received: the path, the Accept
-// header (null or absent when none came) and the body, as JSON when Accept is application/json
+// header (null or absent when none came) and the body, as JSON when Accept lists application/json
 // and as XML otherwise. An empty body gets 400 and any other request 404, with an error body.
 using System;
 using System.Collections.Generic;
@@ -64,7 +64,7 @@ namespace Upstream
                 fields = new Dictionary<string, object> { { "error", "empty body" }, { "path", path } };
             }
 
-            bool json = accept == "application/json";
+            bool json = accept != null && accept.Contains("application/json");
             string text;
             if (json)
             {

@@ -54,7 +54,16 @@ namespace WELRETEC.Tests
             {
                 stream.Write(bytes, 0, bytes.Length);
             }
-            using (var response = (HttpWebResponse)request.GetResponse())
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                response = (HttpWebResponse)e.Response;
+            }
+            using (response)
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
                 return (response.StatusCode, response.ContentType, reader.ReadToEnd());
@@ -91,12 +100,23 @@ namespace WELRETEC.Tests
             Assert.Equal("<answer><path>/group-nb/GHI</path>" + acceptSeen + "<body>{}</body></answer>", reply.body);
         }
 
+        [Theory]
+        [InlineData("application/json; charset=utf-8")]
+        [InlineData("application/xml, application/json")]
+        public void AcceptListingJson_IsLabelledJson(string accept)
+        {
+            var reply = Post("GHI", "{}", accept);
+
+            Assert.Equal("application/json; charset=utf-8", reply.contentType);
+            Assert.StartsWith("{\"path\":\"/group-nb/GHI\"", reply.body);
+        }
+
         [Fact]
-        public void UpstreamError_GoesBackAsTheAnswerWithSuccessStatus()
+        public void UpstreamError_GoesBackAsTheAnswerWithBadGateway()
         {
             var reply = Post("GFB", "", "application/json");
 
-            Assert.Equal(HttpStatusCode.OK, reply.status);
+            Assert.Equal(HttpStatusCode.BadGateway, reply.status);
             Assert.Equal("application/json; charset=utf-8", reply.contentType);
             Assert.Equal("{\"error\":\"empty body\",\"path\":\"/group-nb/GFB\"}", reply.body);
         }
