@@ -32,8 +32,8 @@ namespace WELRETEC
             // The caller's Accept value is passed on upstream as is, and the content type chosen
             // below is JSON whenever that value lists "application/json", with or without
             // parameters, beside other types or not.
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -47,8 +47,8 @@ namespace WELRETEC
             {
                 // The body is labelled XML without being checked, so if upstream answers a wildcard
                 // or a missing Accept with JSON, the caller gets JSON marked "application/xml".
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
         public Message ActiveCare(System.IO.Stream Req1)
@@ -59,8 +59,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -71,8 +71,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
 
@@ -84,8 +84,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -96,8 +96,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
         public Message FQ_ActiveAssure(System.IO.Stream Req1)
@@ -108,8 +108,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -120,8 +120,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
         public Message GenericPaymentStatus(System.IO.Stream Req1)
@@ -132,8 +132,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -144,8 +144,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
         public Message GFB(System.IO.Stream Req1)
@@ -156,8 +156,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -168,8 +168,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
         public Message GHI(System.IO.Stream Req1)
@@ -180,8 +180,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -192,8 +192,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
         public Message GroupProtect(System.IO.Stream Req1)
@@ -204,8 +204,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -216,8 +216,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
         public Message SuperHealthTopUp(System.IO.Stream Req1)
@@ -228,8 +228,8 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
-            bool dataaaa = callApi1(url, requestBody, ref response, acceptHeader);
-            if (!dataaaa)
+            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            if (!succeeded)
             {
                 outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
@@ -240,8 +240,8 @@ namespace WELRETEC
             }
             else
             {
-                Message result1 = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
-                return result1;
+                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                return result;
             }
         }
 
