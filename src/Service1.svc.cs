@@ -25,7 +25,7 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activefit";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
@@ -35,19 +35,19 @@ namespace WELRETEC
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             // A null header lands in the else branch.
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
                 // The body is labelled XML without being checked, so if upstream answers a wildcard
                 // or a missing Accept with JSON, the caller gets JSON marked "application/xml".
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -55,23 +55,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activecare";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -80,23 +80,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/endorsement-service/endorsement";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -104,23 +104,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activeassure";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -128,23 +128,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GenericPaymentStatus";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -152,23 +152,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GFB";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -176,23 +176,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GHI";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -200,23 +200,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GroupProtect";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
@@ -224,23 +224,23 @@ namespace WELRETEC
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/superhealthtopup";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
-            WebOperationContext outgoingResponse = WebOperationContext.Current;
+            WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
-                outgoingResponse.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
             }
             if (acceptHeader != null && acceptHeader.Contains("application/json"))
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/json; charset=utf-8", Encoding.UTF8);
                 return result;
             }
             else
             {
-                Message result = outgoingResponse.CreateTextResponse(response, "application/xml", Encoding.UTF8);
+                Message result = context.CreateTextResponse(response, "application/xml", Encoding.UTF8);
                 return result;
             }
         }
