@@ -19,7 +19,7 @@ namespace WELRETEC
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "/Activ_Fit", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare, Method = "POST")]
-        Message Activ_Fit(Stream Req1);
+        Message Activ_Fit(Stream requestStream);
 
         /// <summary>
         /// The route segment must match the method name the partners call, and renaming it breaks
@@ -27,37 +27,37 @@ namespace WELRETEC
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "/ActiveCare", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message ActiveCare(Stream Req1);
+        Message ActiveCare(Stream requestStream);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "/Endorsement", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message Endorsement(Stream Req1);
+        Message Endorsement(Stream requestStream);
 
 
         [OperationContract]
         [WebInvoke(UriTemplate = "/FQ_ActiveAssure", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message FQ_ActiveAssure(Stream Req1);
+        Message FQ_ActiveAssure(Stream requestStream);
 
 
 
         [OperationContract]
         [WebInvoke(UriTemplate = "/GenericPaymentStatus", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message GenericPaymentStatus(Stream Req1);
+        Message GenericPaymentStatus(Stream requestStream);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "/GFB", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message GFB(Stream Req1);
+        Message GFB(Stream requestStream);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "/GHI", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message GHI(Stream Req1);
+        Message GHI(Stream requestStream);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "/GroupProtect", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message GroupProtect(Stream Req1);
+        Message GroupProtect(Stream requestStream);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "/SuperHealthTopUp", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, Method = "POST")]
-        Message SuperHealthTopUp(Stream Req1);
+        Message SuperHealthTopUp(Stream requestStream);
     }
 }

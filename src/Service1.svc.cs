@@ -21,13 +21,13 @@ namespace WELRETEC
         /// When callApi1 fails, the upstream error body or the exception message goes back to the
         /// caller with status 502 Bad Gateway rather than a success status.
         /// </summary>
-        public Message Activ_Fit(System.IO.Stream Req1)
+        public Message Activ_Fit(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activefit";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             // The caller's Accept value is passed on upstream as is, and the content type chosen
             // below is JSON whenever that value lists "application/json", with or without
@@ -51,13 +51,13 @@ namespace WELRETEC
                 return result;
             }
         }
-        public Message ActiveCare(System.IO.Stream Req1)
+        public Message ActiveCare(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activecare";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -76,13 +76,13 @@ namespace WELRETEC
             }
         }
 
-        public Message Endorsement(System.IO.Stream Req1)
+        public Message Endorsement(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/endorsement-service/endorsement";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -100,13 +100,13 @@ namespace WELRETEC
                 return result;
             }
         }
-        public Message FQ_ActiveAssure(System.IO.Stream Req1)
+        public Message FQ_ActiveAssure(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/activeassure";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -124,13 +124,13 @@ namespace WELRETEC
                 return result;
             }
         }
-        public Message GenericPaymentStatus(System.IO.Stream Req1)
+        public Message GenericPaymentStatus(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GenericPaymentStatus";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -148,13 +148,13 @@ namespace WELRETEC
                 return result;
             }
         }
-        public Message GFB(System.IO.Stream Req1)
+        public Message GFB(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GFB";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -172,13 +172,13 @@ namespace WELRETEC
                 return result;
             }
         }
-        public Message GHI(System.IO.Stream Req1)
+        public Message GHI(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GHI";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -196,13 +196,13 @@ namespace WELRETEC
                 return result;
             }
         }
-        public Message GroupProtect(System.IO.Stream Req1)
+        public Message GroupProtect(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/group-nb/GroupProtect";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -220,13 +220,13 @@ namespace WELRETEC
                 return result;
             }
         }
-        public Message SuperHealthTopUp(System.IO.Stream Req1)
+        public Message SuperHealthTopUp(System.IO.Stream requestStream)
         {
             string url = ConfigurationManager.AppSettings["UpstreamBaseUrl"] + "/retail-nb/superhealthtopup";
             string acceptHeader = WebOperationContext.Current.IncomingRequest.Headers["Accept"];
             WebOperationContext context = WebOperationContext.Current;
             string response = string.Empty;
-            System.IO.StreamReader reader = new System.IO.StreamReader(Req1);
+            System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
             bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
@@ -249,7 +249,7 @@ namespace WELRETEC
         /// Same request and error handling as callApi1 except that no Accept header is set, so
         /// upstream picks its own default format. No operation in this class calls it.
         /// </summary>
-        public static bool callApi(string url, string requestXML, ref string responseXML)
+        public static bool callApi(string url, string requestBody, ref string responseBody)
         {
             // This assigns a process-wide setting on every call, so it also limits every other
             // outbound connection in the app domain to TLS 1.2.
@@ -261,7 +261,7 @@ namespace WELRETEC
                 req.Proxy = null;
                 req.ProtocolVersion = HttpVersion.Version11;
                 req.ContentType = "application/json";
-                string reqString = requestXML;
+                string reqString = requestBody;
                 // ContentLength must be the UTF-8 byte count rather than the character count,
                 // because the bytes written later come from the same encoding. For example "é" is
                 // 1 character but 2 bytes.
@@ -283,7 +283,7 @@ namespace WELRETEC
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         string Response1 = reader.ReadToEnd();
-                        responseXML = Response1;
+                        responseBody = Response1;
                     }
                 }
                 return true;
@@ -297,7 +297,7 @@ namespace WELRETEC
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(webex.Response.GetResponseStream(), Encoding.UTF8))
                     {
                         string Response1 = reader.ReadToEnd();
-                        responseXML = Response1;
+                        responseBody = Response1;
                     }
                 }
                 else
@@ -305,24 +305,24 @@ namespace WELRETEC
                     // No response at all, from DNS, connection or timeout failures, leaves only
                     // the exception text, and the inner message is preferred as the more specific
                     // one.
-                    responseXML = webex.InnerException != null ? webex.InnerException.Message : webex.Message;
+                    responseBody = webex.InnerException != null ? webex.InnerException.Message : webex.Message;
                 }
                 return false;
             }
             catch (Exception ex)
             {
-                responseXML = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
+                responseBody = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
                 return false;
             }
         }
 
         /// <summary>
-        /// Forwards requestXML by POST to url. On success responseXML gets the response body and
-        /// the result is true. On any failure the result is false and responseXML gets either the
+        /// Forwards requestBody by POST to url. On success responseBody gets the response body and
+        /// the result is true. On any failure the result is false and responseBody gets either the
         /// upstream error body or an exception message, so it is never left unset once the try
         /// block is entered.
         /// </summary>
-        public static bool callApi1(string url, string requestXML, ref string responseXML, string acceptHeader)
+        public static bool callApi1(string url, string requestBody, ref string responseBody, string acceptHeader)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             try
@@ -337,7 +337,7 @@ namespace WELRETEC
                 // An empty or null acceptHeader here leaves the request with no usable Accept
                 // header.
                 req.Accept = acceptHeader;
-                string reqString = requestXML;
+                string reqString = requestBody;
                 // The length is fixed before any bytes are written, and writing a different number
                 // of bytes makes the request fail.
                 req.ContentLength = Encoding.UTF8.GetByteCount(reqString);
@@ -357,7 +357,7 @@ namespace WELRETEC
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         string Response = reader.ReadToEnd();
-                        responseXML = Response;
+                        responseBody = Response;
                     }
                 }
                 return true;
@@ -369,14 +369,14 @@ namespace WELRETEC
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(webex.Response.GetResponseStream(), Encoding.UTF8))
                     {
                         string Response = reader.ReadToEnd();
-                        responseXML = Response;
+                        responseBody = Response;
                     }
                 }
                 else
                 {
                     // This is reached when no HTTP response exists at all, so the text returned is
                     // a local message, not upstream content.
-                    responseXML = webex.InnerException != null ? webex.InnerException.Message : webex.Message;
+                    responseBody = webex.InnerException != null ? webex.InnerException.Message : webex.Message;
                 }
                 return false;
             }
@@ -384,7 +384,7 @@ namespace WELRETEC
             {
                 // Non-web failures, such as a malformed url in WebRequest.Create, end up here and
                 // return their message text as the response.
-                responseXML = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
+                responseBody = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
                 return false;
             }
         }
