@@ -18,8 +18,8 @@ namespace WELRETEC
     public class Service1 : IService1
     {
         /// <summary>
-        /// When callApi1 fails, the upstream error body or the exception message goes back to the
-        /// caller with status 502 Bad Gateway rather than a success status.
+        /// When callApiWithAccept fails, the upstream error body or the exception message goes back to
+        /// the caller with status 502 Bad Gateway rather than a success status.
         /// </summary>
         public Message Activ_Fit(System.IO.Stream requestStream)
         {
@@ -32,7 +32,7 @@ namespace WELRETEC
             // The caller's Accept value is passed on upstream as is, and the content type chosen
             // below is JSON whenever that value lists "application/json", with or without
             // parameters, beside other types or not.
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -59,7 +59,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -84,7 +84,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -108,7 +108,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -132,7 +132,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -156,7 +156,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -180,7 +180,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -204,7 +204,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -228,7 +228,7 @@ namespace WELRETEC
             string response = string.Empty;
             System.IO.StreamReader reader = new System.IO.StreamReader(requestStream);
             string requestBody = reader.ReadToEnd();
-            bool succeeded = callApi1(url, requestBody, ref response, acceptHeader);
+            bool succeeded = callApiWithAccept(url, requestBody, ref response, acceptHeader);
             if (!succeeded)
             {
                 context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
@@ -246,8 +246,8 @@ namespace WELRETEC
         }
 
         /// <summary>
-        /// Same request and error handling as callApi1 except that no Accept header is set, so
-        /// upstream picks its own default format. No operation in this class calls it.
+        /// Same request and error handling as callApiWithAccept except that no Accept header is set,
+        /// so upstream picks its own default format. No operation in this class calls it.
         /// </summary>
         public static bool callApi(string url, string requestBody, ref string responseBody)
         {
@@ -322,7 +322,7 @@ namespace WELRETEC
         /// upstream error body or an exception message, so it is never left unset once the try
         /// block is entered.
         /// </summary>
-        public static bool callApi1(string url, string requestBody, ref string responseBody, string acceptHeader)
+        public static bool callApiWithAccept(string url, string requestBody, ref string responseBody, string acceptHeader)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             try

@@ -140,11 +140,11 @@ namespace WELRETEC.Tests
             string malformedMessage = Assert.Throws<UriFormatException>(() => new Uri("not a url")).Message;
             string response = null;
 
-            Assert.False(Service1.callApi1(closed, "{}", ref response, "application/json"));
+            Assert.False(Service1.callApiWithAccept(closed, "{}", ref response, "application/json"));
             Assert.Contains("refused", response, StringComparison.OrdinalIgnoreCase);
             Assert.False(Service1.callApi(closed, "{}", ref response));
             Assert.Contains("refused", response, StringComparison.OrdinalIgnoreCase);
-            Assert.False(Service1.callApi1("not a url", "{}", ref response, "application/json"));
+            Assert.False(Service1.callApiWithAccept("not a url", "{}", ref response, "application/json"));
             Assert.Equal(malformedMessage, response);
             Assert.False(Service1.callApi("not a url", "{}", ref response));
             Assert.Equal(malformedMessage, response);
