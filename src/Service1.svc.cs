@@ -261,11 +261,10 @@ namespace WELRETEC
                 req.Proxy = null;
                 req.ProtocolVersion = HttpVersion.Version11;
                 req.ContentType = "application/json";
-                string reqString = requestBody;
                 // ContentLength must be the UTF-8 byte count rather than the character count,
                 // because the bytes written later come from the same encoding. For example "é" is
                 // 1 character but 2 bytes.
-                req.ContentLength = Encoding.UTF8.GetByteCount(reqString);
+                req.ContentLength = Encoding.UTF8.GetByteCount(requestBody);
                 // The timeout is in milliseconds, so 300000 is five minutes for the connection and
                 // response wait.
                 req.Timeout = 300000;
@@ -275,15 +274,14 @@ namespace WELRETEC
                     {
                         return false;
                     }
-                    byte[] content = Encoding.UTF8.GetBytes(reqString);
-                    requestStream.Write(content, 0, (int)content.Length);
+                    byte[] content = Encoding.UTF8.GetBytes(requestBody);
+                    requestStream.Write(content, 0, content.Length);
                 }
                 using (HttpWebResponse response = req.GetResponse() as HttpWebResponse)
                 {
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string Response1 = reader.ReadToEnd();
-                        responseBody = Response1;
+                        responseBody = reader.ReadToEnd();
                     }
                 }
                 return true;
@@ -296,8 +294,7 @@ namespace WELRETEC
                     // that body is returned rather than the exception text.
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(webex.Response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string Response1 = reader.ReadToEnd();
-                        responseBody = Response1;
+                        responseBody = reader.ReadToEnd();
                     }
                 }
                 else
@@ -337,10 +334,9 @@ namespace WELRETEC
                 // An empty or null acceptHeader here leaves the request with no usable Accept
                 // header.
                 req.Accept = acceptHeader;
-                string reqString = requestBody;
                 // The length is fixed before any bytes are written, and writing a different number
                 // of bytes makes the request fail.
-                req.ContentLength = Encoding.UTF8.GetByteCount(reqString);
+                req.ContentLength = Encoding.UTF8.GetByteCount(requestBody);
                 req.Timeout = 300000;
                 using (System.IO.Stream requestStream = req.GetRequestStream())
                 {
@@ -348,16 +344,15 @@ namespace WELRETEC
                     {
                         return false;
                     }
-                    byte[] content = Encoding.UTF8.GetBytes(reqString);
-                    requestStream.Write(content, 0, (int)content.Length);
+                    byte[] content = Encoding.UTF8.GetBytes(requestBody);
+                    requestStream.Write(content, 0, content.Length);
                 }
                 using (HttpWebResponse response = req.GetResponse() as HttpWebResponse)
                 {
                     // The body is decoded as UTF-8 whatever charset upstream declares.
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string Response = reader.ReadToEnd();
-                        responseBody = Response;
+                        responseBody = reader.ReadToEnd();
                     }
                 }
                 return true;
@@ -368,8 +363,7 @@ namespace WELRETEC
                 {
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(webex.Response.GetResponseStream(), Encoding.UTF8))
                     {
-                        string Response = reader.ReadToEnd();
-                        responseBody = Response;
+                        responseBody = reader.ReadToEnd();
                     }
                 }
                 else
